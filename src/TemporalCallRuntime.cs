@@ -1,0 +1,7 @@
+namespace TemporalCall
+{
+    internal static class TemporalCallRuntime
+    {
+        public static volatile bool BlockMusic = false;
+    }
+}
