@@ -66,7 +66,7 @@ namespace TemporalCall
 
             if (!harmonyPatched)
             {
-                new Harmony("examplemodder.temporalcall.musicblock").PatchAll();
+                new Harmony("examplemodder.temporalcall.musicblock").CreateClassProcessor(typeof(SystemMusicEngine_OnEverySecond_Patch)).Patch();
                 harmonyPatched = true;
             }
         }
