@@ -178,8 +178,6 @@ namespace TemporalCall
                 float shakeBase = effectType == 1
                                     ? TemporalCallConfig.ShakeStrengthImminent
                                     : TemporalCallConfig.ShakeStrengthApproaching;
-                capi.World.SetCameraShake(t * shakeBase);
-
                 float fogBase = effectType == 1 ? TemporalCallConfig.FogDensityImminent : TemporalCallConfig.FogDensityApproaching;
                 float warpBase = effectType == 1 ? TemporalCallConfig.WorldWarpImminent : TemporalCallConfig.WorldWarpApproaching;
                 float glitchStrBase = effectType == 1 ? TemporalCallConfig.GlitchStrengthImminent : TemporalCallConfig.GlitchStrengthApproaching;
@@ -207,6 +205,7 @@ namespace TemporalCall
                     fogMod.FogDensity.Weight = t;
                 }
 
+                capi.World.SetCameraShake(t * shakeBase);
                 capi.Render.ShaderUniforms.GlobalWorldWarp = t * warpBase;
                 capi.Render.ShaderUniforms.GlitchStrength = t * glitchStrBase;
                 capi.Render.ShaderUniforms.GlitchWaviness = t * glitchWavBase;
