@@ -4,7 +4,7 @@ using Xunit;
 namespace TemporalCall.Tests;
 
 // Runs the stand-in game's start on the mod as built, with a data path of the test's own, as a player runs it.
-public abstract class GameTest
+public abstract class GameTest : IDisposable
 {
     protected readonly string Data = Directory.CreateTempSubdirectory().FullName;
     protected string ConfigFile => Path.Combine(Data, "ModConfig", "TemporalSymphonyConfig.json");
@@ -29,6 +29,8 @@ public abstract class GameTest
         Assert.True(game.ExitCode == 0, output + errors.Result);
         return output;
     }
+
+    public void Dispose() => Directory.Delete(Data, true);
 
     protected static int Count(string output, string text) => output.Split(text).Length - 1;
 

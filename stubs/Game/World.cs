@@ -175,7 +175,12 @@ namespace Vintagestory.Common
         }
 
         public void Stop() => IsPlaying = false;
-        public void Dispose() => IsPlaying = !(IsDisposed = true);
+        public void Dispose()
+        {
+            IsPlaying = false;
+            IsDisposed = true;
+        }
+
         public void SetVolume(float val) => volume = val;
         public void SetLooping(bool on) => looping = on;
         public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) => FadeTo(0, seconds, onFadedOut);
