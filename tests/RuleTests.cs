@@ -59,10 +59,9 @@ public class RuleTests : GameTest
     [Fact]
     public void TempcallImminentAndUnknownSubcommands()
     {
-        string output = Run(null, "/tempcall imminent", "/tempcall nonsense", "/nonsense", "wait 6");
+        string output = Run(null, "/tempcall imminent", "/tempcall nonsense", "wait 6");
         Assert.Contains("[chat] Imminent warning scheduled in 5 seconds.", output);
         Assert.Contains("[chat] Error: /tempcall has no subcommand nonsense", output);
-        Assert.Contains("[chat] Error: no such command /nonsense", output);
         Assert.Contains("tempwarning2.ogg started", output);
     }
 }

@@ -175,6 +175,7 @@ namespace Vintagestory.Common
         }
 
         public void Stop() => IsPlaying = false;
+
         public void Dispose()
         {
             IsPlaying = false;
