@@ -79,11 +79,11 @@ namespace Vintagestory.API.Common
 
     public class ChatCommand(ChatCommand parent = null)
     {
-        public string Privilege;
         public Func<Player, TextCommandResult> Handler;
         public readonly Dictionary<string, ChatCommand> SubCommands = new();
 
-        public ChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
+        // the one player holds every privilege, as in singleplayer, so none is checked
+        public ChatCommand RequiresPrivilege(string privilege) => this;
         public ChatCommand BeginSubCommand(string name) => SubCommands[name] = new ChatCommand(this);
         public ChatCommand HandleWith(Func<Player, TextCommandResult> handler) { Handler = handler; return this; }
         public ChatCommand EndSubCommand() => parent;
