@@ -74,8 +74,8 @@ namespace TemporalCall
         public void OnWarning(WarningPacket pkt)
         {
             effectType = pkt.Type;
-            awaitingVisualStart = true;
-            remainingSeconds = 0f;
+            awaitingVisualStart = !effectActive;
+            remainingSeconds = Duration;
 
             IMusicTrack current = capi?.CurrentMusicTrack;
             levelDuckActive = false;
@@ -84,8 +84,8 @@ namespace TemporalCall
 
             if (current is MusicTrack track)
             {
+                if (heldTrack != track) heldTrackOldPriority = track.Priority;
                 heldTrack = track;
-                heldTrackOldPriority = track.Priority;
                 track.ForceActive = true;
                 track.Priority = 9999f;
                 musicHeld = true;

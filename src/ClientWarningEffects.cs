@@ -14,6 +14,7 @@ namespace TemporalCall
         const int VisualDurationMs = 30000;
         const int BellAdvanceMs = 5000;
         bool bassRecurring = false;
+        int bassSeq = 0;
         public ClientWarningEffects(ICoreClientAPI capi) => this.capi = capi;
         public void TriggerSound(byte type)
         {
@@ -21,13 +22,14 @@ namespace TemporalCall
             if (type == 1)
             {
                 bassRecurring = true;
-                capi.Event.RegisterCallback(_ => StopLoopingBass(), VisualDurationMs - BassEarlyStopMs);
+                int mySeq = ++bassSeq;
+                capi.Event.RegisterCallback(_ => { if (mySeq == bassSeq) StopLoopingBass(); }, VisualDurationMs - BassEarlyStopMs);
                 int maxDelay = VisualDurationMs - BassEarlyStopMs;
                 for (int i = 0; ; i++)
                 {
                     int delay = BassStartDelayMs + i * BassIntervalMs;
                     if (delay >= maxDelay) break;
-                    capi.Event.RegisterCallback(_ => PlayBassOnce(), delay);
+                    capi.Event.RegisterCallback(_ => { if (mySeq == bassSeq) PlayBassOnce(); }, delay);
                 }
             }
             string soundFile = type == 0 ? "tempwarning1.ogg" : "tempwarning2.ogg";

@@ -98,6 +98,7 @@ namespace TemporalCall
             if (capi != null && tickId != 0)
             {
                 capi.Event.UnregisterGameTickListener(tickId);
+                capi.Event.LevelFinalize -= OnLevelFinalize;
                 tickId = 0;
             }
 

@@ -61,6 +61,15 @@ public class JobTests : GameTest
     }
 
     [Fact]
+    public void ASecondImminentWarningRestartsTheEffectWithItsOwnBassAndTheMusicHeld()
+    {
+        var parts = Parts(Run(null, "/tempcall imminent", "wait 10", "/tempcall imminent", "wait 20", "status", "wait 20"));
+        Assert.Contains("camera shake 0.1500", parts[1]);
+        Assert.DoesNotContain("music track 2", parts[0]);
+        Assert.Equal(5, Count(string.Concat(parts), "sound temporalsymphony:sounds/bass1.ogg started"));
+    }
+
+    [Fact]
     public void WaningBellTollsOnceAStorm()
     {
         string output = Run(Bells, "storm 0.001", "wait 400", "storm 0.001", "wait 400");
