@@ -47,8 +47,8 @@ namespace TemporalCall
             if (!TemporalCallConfig.BellWarnings) return;
             int totalBells = strength + 1;
             if (totalBells <= 0) return;
-            float startEpochMs = 20000;
-            float spacingMs = startEpochMs / (totalBells + 1);
+            float bellSpanMs = 20000;
+            float spacingMs = bellSpanMs / (totalBells + 1);
             for (int k = 1; k <= totalBells; k++)
             {
                 int delay = BellAdvanceMs + (int)(spacingMs * k);
