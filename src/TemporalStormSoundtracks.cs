@@ -226,14 +226,11 @@ namespace TemporalCall
         {
             if (capi == null || capi.World == null) return;
 
-            string idleFile   = "stormmusic1.ogg";
-            string battleFile = "stormmusic2.ogg";
-
             if (idle == null || idle.IsDisposed)
             {
                 idle = capi.World.LoadSound(new SoundParams()
                 {
-                    Location = new AssetLocation("temporalsymphony", "sounds/music/" + idleFile),
+                    Location = new AssetLocation("temporalsymphony", "sounds/music/stormmusic1.ogg"),
                     RelativePosition = true,
                     ShouldLoop = true,
                     DisposeOnFinish = false,
@@ -252,7 +249,7 @@ namespace TemporalCall
             {
                 battle = capi.World.LoadSound(new SoundParams()
                 {
-                    Location = new AssetLocation("temporalsymphony", "sounds/music/" + battleFile),
+                    Location = new AssetLocation("temporalsymphony", "sounds/music/stormmusic2.ogg"),
                     RelativePosition = true,
                     ShouldLoop = true,
                     DisposeOnFinish = false,
